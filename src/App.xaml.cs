@@ -21,6 +21,7 @@ namespace RenbeVel
         protected override void OnStartup(StartupEventArgs e)
         {
             CatchGlobalExceptions();
+            System.Diagnostics.PresentationTraceSources.DataBindingSource.Listeners.Add(new DebugTraceListener());
             base.OnStartup(e);
         }
 

@@ -745,6 +745,7 @@ namespace RenbeVel
             {
                 SelectedOfflineDataset = null;
             }
+            OnPropertyChanged( "ActiveDataset" );
         }
 
         /// <summary>
@@ -1096,10 +1097,10 @@ namespace RenbeVel
 
             if ( DatasetManager.ActiveDataset != null && DatasetManager.ActiveDataset.DatasetMode == DatasetModeType.Offline )
             {
-                // The field is set directly so the active dataset is not changed. The name raised
-                // here, "AcquisitionModes", is not a property of this class.
+                // The field is set directly so the active dataset is not changed; raising "Mode"
+                // updates the bound mode list.
                 this.mode = DatasetManager.AcquisitionModeList.FindByType( "ModeOffline" );
-                this.OnPropertyChanged( "AcquisitionMode" );
+                this.OnPropertyChanged( "Mode" );
             }
 
             SaveLayout( this.LayoutFilename_Current );

@@ -69,6 +69,7 @@ namespace RenbeVel
             cpCameraScalingPage.Content = this;
             cpVideoImagePage.Content = this;
             cpProbeTypePage.Content = this;
+            cpGalvoOnIRCardPreviewPage.Content = this;
             cpGalvoOnIRCardPage.Content = this;
             cpVideoImageForImageFieldPage.Content = this;
             // Keep the ring light level from before calibration; OnClosing writes it back on both
