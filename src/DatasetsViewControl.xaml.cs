@@ -18,7 +18,7 @@ namespace RenbeVel
         private void lbDatasets_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             IOfflineDatasetModel dataset = lbDatasets.SelectedItem as IOfflineDatasetModel;
-            if (dataset != null)
+            if (dataset != null && dataset != DatasetManager.ActiveDataset)
             {
                 DatasetManager.ActiveOfflineDataset = dataset;
                 DatasetManager.ActiveDataset = dataset;
@@ -39,22 +39,29 @@ namespace RenbeVel
         }
 
         /// <summary>
-        /// Closes the active offline dataset, offering to save it first when it is unsaved.
+        /// Closes the offline dataset on screen, else the active one, offering to save it first when it is unsaved.
         /// </summary>
         internal void CloseDataset(object sender, RoutedEventArgs e)
         {
-            if (DatasetManager.ActiveOfflineDataset != null)
+            IOfflineDatasetModel dataset = ShownOfflineDataset();
+            if (dataset != null)
             {
-                DatasetManager.CloseDataset(DatasetManager.ActiveOfflineDataset);
+                DatasetManager.CloseDataset(dataset);
             }
         }
 
         internal void SaveDataset(object sender, RoutedEventArgs e)
         {
-            if (DatasetManager.ActiveOfflineDataset != null)
+            IOfflineDatasetModel dataset = ShownOfflineDataset();
+            if (dataset != null)
             {
-                DatasetManager.SaveDataset(DatasetManager.ActiveOfflineDataset);
+                DatasetManager.SaveDataset(dataset);
             }
+        }
+
+        private static IOfflineDatasetModel ShownOfflineDataset()
+        {
+            return DatasetManager.ActiveDataset as IOfflineDatasetModel ?? DatasetManager.ActiveOfflineDataset;
         }
     }
 }

@@ -300,9 +300,9 @@ namespace RenbeVel
             DatasetManager.AcquisitionModeList.Clear();
             ModesMenu.Items.Clear();
             IModeItem offlineAcquisitionItem = new OfflineModeItem();
-            offlineAcquisitionItem.IsAvailable = false;
-            // With no device, only the offline mode is offered. It starts unavailable and is
-            // enabled once an offline dataset exists.
+            offlineAcquisitionItem.IsAvailable = DatasetManager.OfflineDatasets.Count > 0;
+            // With no device, only the offline mode is offered. It is available while an offline
+            // dataset is open.
             if ( acquisitionDatasetCreators.Length != 0 && AcquisitionOCTModel.IsInitialized)
             {
                 foreach ( IDatasetModelAddinContract creator in acquisitionDatasetCreators )
@@ -1240,6 +1240,7 @@ namespace RenbeVel
                     {
                         ShowErrorMessage("OCT device could not be initialized.", exception.Message );
                     }
+                    OCTDeviceInitialized = AcquisitionOCTModel.IsInitialized;
                 }
             };
             restartWorker.RunWorkerAsync();
@@ -1289,6 +1290,7 @@ namespace RenbeVel
                     {
                         ShowErrorMessage("OCT device could not be properly reset. ", exception.Message );
                     }
+                    OCTDeviceInitialized = AcquisitionOCTModel.IsInitialized;
                 }
             };
             resettingWorker.RunWorkerAsync();

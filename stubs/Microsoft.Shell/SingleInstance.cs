@@ -86,7 +86,8 @@ namespace Microsoft.Shell
                     writer.Write(args.Length);
                     foreach (string arg in args)
                     {
-                        writer.Write(arg);
+                        // File names are made absolute, as the first instance runs in another folder.
+                        writer.Write(File.Exists(arg) ? Path.GetFullPath(arg) : arg);
                     }
                     writer.Flush();
                     client.WaitForPipeDrain();

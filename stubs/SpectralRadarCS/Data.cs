@@ -46,13 +46,6 @@ namespace SpectralRadarCS
 
         /// <summary>Which scan axis Width runs along, as the data's producer states it.</summary>
         public DataOrientation Orientation { get; set; }
-
-        public Data2D Clone()
-        {
-            Data2D copy = new Data2D(this.Width, this.Height) { Orientation = this.Orientation };
-            Array.Copy(this.Values, copy.Values, this.Values.Length);
-            return copy;
-        }
     }
 
     /// <summary>An image of 0xAARRGGBB pixels, row by row.</summary>

@@ -44,8 +44,26 @@ namespace SpectralRadarCS
             Global.Log("OCTDevice: opened " + this.HardwareConfig + (this.IsSweptSource ? ", swept source" : ""));
         }
 
-        /// <summary>Read on every call from [Device] Connected in StandInDevice.ini (installation folder).</summary>
-        public static bool IsConnected => DeviceIni().ReadBoolValue("Device", "Connected", true);
+        private static bool connected = true;
+
+        /// <summary>
+        /// Read on every call from [Device] Connected in StandInDevice.ini (installation folder); while the file
+        /// can't be read, e.g. as an editor saves it, the last value read.
+        /// </summary>
+        public static bool IsConnected
+        {
+            get
+            {
+                try
+                {
+                    connected = DeviceIni().ReadBoolValue("Device", "Connected", true);
+                }
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+                {
+                }
+                return connected;
+            }
+        }
 
         public static void ResetCamera()
         {

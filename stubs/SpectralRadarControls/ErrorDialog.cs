@@ -14,6 +14,8 @@ namespace SpectralRadarDialogs
         /// </summary>
         public ErrorDialog(string text, string details, bool showDetails)
         {
+            // Errors also go to the UI log, which is the console or RenbeVel_UILog.txt.
+            System.Console.WriteLine("Error: " + text + " " + details);
             this.Title = "Error";
             this.SizeToContent = SizeToContent.WidthAndHeight;
             this.MaxWidth = 600.0;

@@ -211,7 +211,7 @@ namespace SpectralRadarModels
             }
             if (ActiveDataset == dataset)
             {
-                ActiveDataset = ActiveOfflineDataset;
+                ActiveDataset = (IDatasetModel)ActiveOfflineDataset ?? AcquisitionDatasets.Values.FirstOrDefault();
             }
             return true;
         }

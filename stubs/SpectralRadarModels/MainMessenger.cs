@@ -39,6 +39,7 @@ namespace SpectralRadarModels
                 }
                 messages[key] = message;
             }
+            Console.WriteLine(message);
             StaticPropertyChanged?.Invoke(null, new PropertyChangedEventArgs("Text"));
         }
 

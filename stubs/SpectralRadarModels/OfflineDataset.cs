@@ -135,7 +135,13 @@ namespace SpectralRadarModels
                     var frames = new List<Data2D>();
                     for (int i = 0; i < count; ++i)
                     {
-                        Data2D frame = new Data2D(reader.ReadInt32(), reader.ReadInt32());
+                        int width = reader.ReadInt32();
+                        int height = reader.ReadInt32();
+                        if (width <= 0 || height <= 0 || (long)width * height * sizeof(float) > reader.BaseStream.Length - reader.BaseStream.Position)
+                        {
+                            throw new InvalidDataException("The file is damaged.");
+                        }
+                        Data2D frame = new Data2D(width, height);
                         for (int j = 0; j < frame.Values.Length; ++j)
                         {
                             frame.Values[j] = reader.ReadSingle();

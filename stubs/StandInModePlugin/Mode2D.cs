@@ -38,6 +38,8 @@ namespace StandInModePlugin
         {
             if (this.dataset != null)
             {
+                // Frames still being recorded are handed over before the dataset goes.
+                this.dataset.Recording = false;
                 this.dataset.Dispose();
                 this.dataset = null;
             }
@@ -229,9 +231,9 @@ namespace StandInModePlugin
             while (this.running)
             {
                 OCTDevice device = AcquisitionOCTModel.Instance.Device;
-                if (device == null)
+                if (device == null || !OCTDevice.IsConnected)
                 {
-                    // The device was released; the acquisition stops.
+                    // The device was released or unplugged; the acquisition stops.
                     this.Running = false;
                     return;
                 }
