@@ -75,9 +75,12 @@ namespace SpectralRadarCS
             return BitmapSource.Create(this.Width, this.Height, 96, 96, format, null, this.Pixels, this.Width * 4);
         }
 
+        /// <summary>
+        /// The pixels are managed memory, so there is nothing to release; a camera thread that still fills the
+        /// image keeps working.
+        /// </summary>
         public void Dispose()
         {
-            this.Resize(0, 0);
         }
     }
 }

@@ -45,24 +45,12 @@ namespace SpectralRadarCS
         }
 
         private static bool connected = true;
+        private static bool beamVisible = true;
 
-        /// <summary>
-        /// Read on every call from [Device] Connected in StandInDevice.ini (installation folder); while the file
-        /// can't be read, e.g. as an editor saves it, the last value read.
-        /// </summary>
+        /// <summary>Read on every call from [Device] Connected in StandInDevice.ini (installation folder).</summary>
         public static bool IsConnected
         {
-            get
-            {
-                try
-                {
-                    connected = DeviceIni().ReadBoolValue("Device", "Connected", true);
-                }
-                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
-                {
-                }
-                return connected;
-            }
+            get { return ReadSwitch("Connected", ref connected); }
         }
 
         public static void ResetCamera()
@@ -97,7 +85,8 @@ namespace SpectralRadarCS
 
         /// <summary>
         /// A grey frame of the target: background 10 + 2.3 * RingLight, holes at 8 % of it, noise +-6; with the
-        /// pattern shown and the SLD on, a bright cross at the centre with arms of gain * drive / scale pixels.
+        /// pattern shown, the SLD on and [Device] BeamVisible (default true), a bright cross at the centre with arms
+        /// of gain * drive / scale pixels.
         /// </summary>
         public void GetCameraImage(ColoredData image)
         {
@@ -105,7 +94,7 @@ namespace SpectralRadarCS
             {
                 image.Resize(FrameWidth, FrameHeight);
                 double background = 10.0 + 2.3 * this.ringLight;
-                bool beam = this.showScanPattern && this.SLD_On;
+                bool beam = this.showScanPattern && this.SLD_On && ReadSwitch("BeamVisible", ref beamVisible);
                 int armX = (int)Math.Round(GainX * PatternAmplitude_V / CameraScale);
                 int armY = (int)Math.Round(GainY * PatternAmplitude_V / CameraScale);
                 for (int y = 0; y < FrameHeight; y++)
@@ -173,6 +162,22 @@ namespace SpectralRadarCS
                 }
             }
             return false;
+        }
+
+        /// <summary>
+        /// A [Device] switch of StandInDevice.ini (default true), read anew; while the file can't be read, e.g. as
+        /// an editor saves it, the last value read.
+        /// </summary>
+        private static bool ReadSwitch(string key, ref bool value)
+        {
+            try
+            {
+                value = DeviceIni().ReadBoolValue("Device", key, true);
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+            }
+            return value;
         }
 
         private static IniFile DeviceIni()

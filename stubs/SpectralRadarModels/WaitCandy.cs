@@ -8,15 +8,23 @@ using System.Windows.Controls;
 namespace SpectralRadarModels
 {
     /// <summary>
-    /// One busy message. It is shown from construction (unless show is false) until Dispose or WaitCandyModel.Relax.
+    /// One busy message, shown from WaitCandyModel.Show, or from construction, until Dispose or WaitCandyModel.Relax.
     /// </summary>
     public class WaitCandyPresenter : IDisposable
     {
         private string message;
 
+        /// <summary>
+        /// A message that is shown at once.
+        /// </summary>
+        public WaitCandyPresenter(string message) : this(message, false, null, true)
+        {
+        }
+
         /// <param name="topmost">Keeps the indicator above all other windows.</param>
         /// <param name="owner">Window the indicator is centred on; null centres it on the screen.</param>
-        public WaitCandyPresenter(string message, bool topmost = false, Window owner = null, bool show = true)
+        /// <param name="show">Shows it at once; otherwise WaitCandyModel.Show does.</param>
+        public WaitCandyPresenter(string message, bool topmost, Window owner = null, bool show = false)
         {
             this.message = message;
             this.Topmost = topmost;
