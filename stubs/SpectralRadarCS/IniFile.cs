@@ -15,10 +15,10 @@ namespace SpectralRadarCS
 
         public IniFile(string path)
         {
-            this.Path = path;
+            this.path = path;
         }
 
-        public string Path { get; }
+        private readonly string path;
 
         public string ReadValue(string section, string key, string dflt)
         {
@@ -63,14 +63,14 @@ namespace SpectralRadarCS
                 {
                     lines.AddRange(new[] { "[" + section + "]", text });
                 }
-                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(this.Path)));
-                File.WriteAllLines(this.Path, lines);
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(this.path)));
+                File.WriteAllLines(this.path, lines);
             }
         }
 
         private string[] ReadLines()
         {
-            return File.Exists(this.Path) ? File.ReadAllLines(this.Path) : new string[0];
+            return File.Exists(this.path) ? File.ReadAllLines(this.path) : new string[0];
         }
 
         /// <summary>

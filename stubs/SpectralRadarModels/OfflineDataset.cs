@@ -24,6 +24,7 @@ namespace SpectralRadarModels
         private const string Magic = "RenbeVel frames 1";
 
         private readonly List<Data2D> frames;
+        private readonly DateTime created;
         private int currentFrame;
 
         /// <summary>
@@ -33,7 +34,7 @@ namespace SpectralRadarModels
         {
             this.frames = frames.ToList();
             this.Display = new DisplayProxy();
-            this.Created = DateTime.Now;
+            this.created = DateTime.Now;
             this.ExportFile = new RelayCommand(param => this.Export());
             this.CurrentFrame = 0;
         }
@@ -60,11 +61,9 @@ namespace SpectralRadarModels
             get { return this.frames.Sum(f => (long)f.Values.Length * sizeof(float)); }
         }
 
-        public DateTime Created { get; private set; }
-
         public string Name
         {
-            get { return this.FileName != null ? Path.GetFileName(this.FileName) : "Recording " + this.Created.ToString("HH:mm:ss"); }
+            get { return this.FileName != null ? Path.GetFileName(this.FileName) : "Recording " + this.created.ToString("HH:mm:ss"); }
         }
 
         public string FileName { get; private set; }

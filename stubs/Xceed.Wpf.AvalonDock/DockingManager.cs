@@ -20,9 +20,6 @@ namespace Xceed.Wpf.AvalonDock
     public enum AnchorableShowStrategy
     {
         Most = 1,
-        Left = 2,
-        Right = 4,
-        Top = 8,
         Bottom = 16
     }
 
