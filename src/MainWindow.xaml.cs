@@ -729,13 +729,12 @@ namespace RenbeVel
         #region Methods
         private void OnActiveDatasetChanged( object sender, DatasetChangedEventArgs e )
         {
-            // Assumes NewDatasetModel is never null. Setting ActiveDataset to null, as
-            // ClearAcquisitionModeList does, relies on that.
-            if ( e.NewDatasetModel.DatasetMode == DatasetModeType.Offline )
+            // A null NewDatasetModel, as ClearAcquisitionModeList sets, empties the views.
+            if ( e.NewDatasetModel != null && e.NewDatasetModel.DatasetMode == DatasetModeType.Offline )
             {
                 IOfflineDatasetModel odm = (IOfflineDatasetModel) e.NewDatasetModel;
-                // Subscribes again each time the dataset becomes active, so a dataset activated
-                // more than once reports each error more than once.
+                // Removed first, so a dataset activated more than once reports each error once.
+                odm.ErrorOccurred -= ErrorHandler;
                 odm.ErrorOccurred += ErrorHandler;
 
                 SilentMode = DatasetManager.AcquisitionModeList.FindByType( "ModeOffline" ); // needed to ensure correct settings menu, refer to SilentMode setter
@@ -743,6 +742,12 @@ namespace RenbeVel
             }
             else
             {
+                // The mode follows an acquisition dataset too, so the list keeps its selection
+                // when a restart replaces the list.
+                if ( e.NewDatasetModel is IAcquisitionDatasetModel )
+                {
+                    SilentMode = DatasetManager.AcquisitionModeList.FindByType( (e.NewDatasetModel as IAcquisitionDatasetModel).AcquisitionMode );
+                }
                 SelectedOfflineDataset = null;
             }
             OnPropertyChanged( "ActiveDataset" );

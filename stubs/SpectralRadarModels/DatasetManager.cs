@@ -38,7 +38,7 @@ namespace SpectralRadarModels
         public static Dictionary<string, IDatasetModelAddinContract> DatasetModelAddins { get; } = new Dictionary<string, IDatasetModelAddinContract>();
 
         /// <summary>
-        /// Raises ActiveDatasetChanged when set to a dataset; setting null raises nothing.
+        /// Raises ActiveDatasetChanged on every set, null included.
         /// </summary>
         public static IDatasetModel ActiveDataset
         {
@@ -49,10 +49,7 @@ namespace SpectralRadarModels
             set
             {
                 activeDataset = value;
-                if (value != null)
-                {
-                    ActiveDatasetChanged?.Invoke(null, new DatasetChangedEventArgs(value));
-                }
+                ActiveDatasetChanged?.Invoke(null, new DatasetChangedEventArgs(value));
             }
         }
 
