@@ -47,7 +47,7 @@ namespace SpectralRadarModels
         }
 
         /// <summary>
-        /// Opens the device and starts its video; throws when no device is connected.
+        /// Opens the device, hands it the global settings and starts its video; throws when no device is connected.
         /// </summary>
         public static void Init()
         {
@@ -58,6 +58,7 @@ namespace SpectralRadarModels
                     OCTDevice newDevice = new OCTDevice();
                     instance.VideoModel = new VideoModel(newDevice);
                     instance.Device = newDevice;
+                    GlobalSettings.Apply();
                 }
             }
         }
