@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows.Input;
 using Microsoft.TeamFoundation.MVVM;
 using Microsoft.Win32;
@@ -14,14 +15,14 @@ using SpectralRadarCS;
 namespace SpectralRadarModels
 {
     /// <summary>
-    /// Frames saved as a binary file: the Magic string, the frame count, then per frame its width, height and
+    /// Frames saved as a binary file: the Magic bytes, the frame count, then per frame its width, height and
     /// float values.
     /// </summary>
     public class OfflineDataset : IOfflineDatasetModel, INotifyPropertyChanged
     {
         public const string Extension = ".rvf";
 
-        private const string Magic = "RenbeVel frames 1";
+        private static readonly byte[] Magic = Encoding.ASCII.GetBytes("RenbeVel frames 1");
 
         private readonly List<Data2D> frames;
         private readonly DateTime created;
@@ -76,6 +77,14 @@ namespace SpectralRadarModels
         }
 
         /// <summary>
+        /// Index of the last frame, the frame slider's maximum.
+        /// </summary>
+        public int LastFrame
+        {
+            get { return this.frames.Count - 1; }
+        }
+
+        /// <summary>
         /// Index of the frame that Display shows.
         /// </summary>
         public int CurrentFrame
@@ -126,11 +135,15 @@ namespace SpectralRadarModels
             {
                 try
                 {
-                    if (reader.ReadString() != Magic)
+                    if (!reader.ReadBytes(Magic.Length).SequenceEqual(Magic))
                     {
                         throw new InvalidDataException("This is not a RenbeVel frames file.");
                     }
                     int count = reader.ReadInt32();
+                    if (count < 0)
+                    {
+                        throw new InvalidDataException("The file is damaged.");
+                    }
                     var frames = new List<Data2D>();
                     for (int i = 0; i < count; ++i)
                     {
@@ -181,7 +194,7 @@ namespace SpectralRadarModels
         private void Export()
         {
             Data2D frame = this.Display.Image;
-            SaveFileDialog dialog = new SaveFileDialog { Filter = "Text files (*.txt)|*.txt", FileName = Path.GetFileNameWithoutExtension(this.Name) + ".txt" };
+            SaveFileDialog dialog = new SaveFileDialog { Filter = "Text files (*.txt)|*.txt", FileName = Path.GetFileNameWithoutExtension(this.Name.Replace(':', '-')) + ".txt" };
             if (frame == null || dialog.ShowDialog() != true)
             {
                 return;
