@@ -20,9 +20,8 @@ namespace SpectralRadarCS
         internal const double PatternAmplitude_V = 1.0;
         private const double GainX = 2.2, GainY = 2.05;
 
-        /// <summary>B-scan: A-scans over -5..5 mm in x, depth pixels over ZRange.</summary>
+        /// <summary>B-scan: A-scans over the scan length in x, centred on 0, depth pixels over ZRange.</summary>
         private const int AScans = 256, DepthPixels = 256;
-        private const double BScanLength = 10.0;
 
         #endregion
 
@@ -111,6 +110,9 @@ namespace SpectralRadarCS
             }
         }
 
+        /// <summary>Diameter in mm of the simulated target's holes.</summary>
+        public double TargetHoleDiameter => 2 * HoleRadius * CameraScale;
+
         /// <summary>Depth range of a B-scan in mm.</summary>
         public double ZRange => 2.8;
 
@@ -119,10 +121,10 @@ namespace SpectralRadarCS
         public double SignalAmplitudeHigh_dB => 70.0;
 
         /// <summary>
-        /// A B-scan in dB at posY mm: noise floor 12..18, surface 60..66 at SurfaceDepth, below it scattering
-        /// from 48..54 fading by 25 dB per mm. Only noise while the SLD is off.
+        /// A B-scan in dB at posY mm, lengthX mm long: noise floor 12..18, surface 60..66 at SurfaceDepth, below it
+        /// scattering from 48..54 fading by 25 dB per mm. Only noise while the SLD is off.
         /// </summary>
-        public Data2D MeasureBScan(double posY)
+        public Data2D MeasureBScan(double posY, double lengthX = 10.0)
         {
             Data2D scan = new Data2D(AScans, DepthPixels);
             double dz = this.ZRange / DepthPixels;
@@ -130,7 +132,7 @@ namespace SpectralRadarCS
             {
                 for (int i = 0; i < AScans; i++)
                 {
-                    double surface = SurfaceDepth(BScanLength * (i / (AScans - 1.0) - 0.5), posY) / dz;
+                    double surface = SurfaceDepth(lengthX * (i / (AScans - 1.0) - 0.5), posY) / dz;
                     for (int j = 0; j < DepthPixels; j++)
                     {
                         double depth = (j - surface) * dz, dB = 12.0 + 6.0 * this.noise.NextDouble();

@@ -24,7 +24,7 @@ namespace SpectralRadarModels
             this.model = model;
             this.HolePosX = new double[3];
             this.HolePosY = new double[3];
-            this.HoleDiameter = 1.0;
+            this.HoleDiameter = model.Device.TargetHoleDiameter;
             this.Status = "";
             this.PreviewSurfaceData = new double[0];
         }
@@ -115,11 +115,11 @@ namespace SpectralRadarModels
         {
             new Thread(() =>
             {
-                double rangeY = this.model.Probe != null ? this.model.Probe.RangeMaxY : 10.0;
+                double rangeY = this.model.Probe.RangeMaxY;
                 Data2D surface = null;
                 for (int y = 0; y < LineCount; ++y)
                 {
-                    double[] line = this.FindSurface(this.model.Device.MeasureBScan(rangeY * ((double)y / (LineCount - 1) - 0.5)));
+                    double[] line = this.FindSurface(this.model.Device.MeasureBScan(rangeY * ((double)y / (LineCount - 1) - 0.5), this.model.Probe.RangeMaxX));
                     if (surface == null)
                     {
                         surface = new Data2D(LineCount, line.Length);
@@ -205,7 +205,7 @@ namespace SpectralRadarModels
         {
             while (this.running)
             {
-                Data2D bscan = this.model.Device.MeasureBScan(0.0);
+                Data2D bscan = this.model.Device.MeasureBScan(0.0, this.model.Probe.RangeMaxX);
                 this.PreviewSurfaceData = this.FindSurface(bscan);
                 if (this.PreviewDisplayData != null)
                 {
