@@ -38,7 +38,7 @@ namespace RenbeVel
 
         private void ProbeCalibration_Click(object sender, RoutedEventArgs e)
         {
-            string activeProbeConfig = this.model.Probe != null ? this.model.Probe.IniName ?? "" : "";
+            string activeProbeConfig = this.model.Probe != null ? this.model.Probe.IniName : "";
             using (ProbeCalibration calibration = new ProbeCalibration(this.model, activeProbeConfig) { Owner = this })
             {
                 calibration.ShowDialog();

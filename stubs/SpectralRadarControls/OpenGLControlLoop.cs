@@ -4,31 +4,16 @@ using System;
 namespace SpectralRadarControls
 {
     /// <summary>
-    /// Keeps only the loop's state: prepared while it holds an error callback. Nothing renders
-    /// through it, so no error is ever reported.
+    /// Nothing renders through the loop, so no render error is ever reported and the callback is not kept.
     /// </summary>
     public static class OpenGLControlLoop
     {
-        private static Action<string> errorCallback;
-
-        /// <summary>
-        /// Marks the loop prepared and remembers where render errors would go.
-        /// </summary>
         public static void prepare(Action<string> onError)
         {
-            if (onError == null)
-            {
-                throw new ArgumentNullException("onError");
-            }
-            errorCallback = onError;
         }
 
-        /// <summary>
-        /// Releases the error callback; the loop is no longer prepared.
-        /// </summary>
         public static void finish()
         {
-            errorCallback = null;
         }
     }
 }

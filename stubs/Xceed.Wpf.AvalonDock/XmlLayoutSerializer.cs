@@ -11,8 +11,8 @@ namespace Xceed.Wpf.AvalonDock.Layout.Serialization
 {
     /// <summary>
     /// XML with an element per layout type and the attributes Orientation, Size (star share in a split group), Title,
-    /// ContentId, IsHidden, IsAutoHidden; closed anchorables follow the LayoutPanel with IsClosed="true". Reading puts
-    /// the existing contents into new panels and panes, matched by ContentId (or by Title when there is none).
+    /// ContentId, IsHidden, IsAutoHidden; anchorables left out are closed. Reading puts the existing contents into new
+    /// panels and panes, matched by ContentId (or by Title when there is none).
     /// </summary>
     public class XmlLayoutSerializer
     {
@@ -34,15 +34,7 @@ namespace Xceed.Wpf.AvalonDock.Layout.Serialization
 
         public void Serialize(TextWriter writer)
         {
-            XElement xml = Write(this.GetRoot());
-            foreach (LayoutAnchorable anchorable in this.manager.Anchorables.Where(a => a.Parent == null))
-            {
-                XElement closed = Write(anchorable);
-                closed.SetAttributeValue("IsClosed", true);
-                xml.Add(closed);
-            }
-
-            new XDocument(xml).Save(writer);
+            new XDocument(Write(this.GetRoot())).Save(writer);
         }
 
         /// <summary>Reads a layout from the stream, which is left open.</summary>
@@ -63,7 +55,7 @@ namespace Xceed.Wpf.AvalonDock.Layout.Serialization
             {
                 XElement xml = XDocument.Load(reader).Root;
                 if (xml.Name != "LayoutRoot" || xml.Elements("LayoutPanel").Count() != 1
-                    || xml.Elements().Any(e => e.Name != "LayoutPanel" && e.Name != "LayoutAnchorable"))
+                    || xml.Elements().Any(e => e.Name != "LayoutPanel"))
                 {
                     throw new InvalidOperationException("The layout root must hold one LayoutPanel.");
                 }
