@@ -107,8 +107,8 @@ namespace RenbeVel
             }
             (OCTModel as AcquisitionOCTModel).Probe = Probe;
 
-            // A new ImageFieldCalibration is made for each new Probe. The earlier instance is
-            // dropped here without Dispose; only the last one is disposed in Dispose(true).
+            // A new ImageFieldCalibration is made for each new Probe; the earlier one is disposed first.
+            if (null != imageFieldCalibration) { imageFieldCalibration.Dispose(); }
             imageFieldCalibration = new ImageFieldCalibration(OCTModel);
             imageFieldCalibration.PreviewDisplayData = ImageFieldPreviewDisplayData;
             imageFieldCalibration.PreviewDrawSurface = () => { drawSurfaceInPreview(); };
@@ -717,12 +717,13 @@ namespace RenbeVel
         }
 
         /// <summary>
-        /// Runs off the UI thread. It creates a new VisualCalibration each time, replacing the
-        /// previous one without disposing it. The flag passed depends on whether the objective
+        /// Runs off the UI thread. It creates a new VisualCalibration each time, disposing the
+        /// previous one first. The flag passed depends on whether the objective
         /// string contains "LSM04".
         /// </summary>
         void ShowVideoImagePreviewThread()
         {
+            if (null != VisCal) { VisCal.Dispose(); }
             // Probe.ObjectiveStr must not be null here, or Contains throws.
             if (null != Probe && true == Probe.ObjectiveStr.Contains("LSM04"))
             {
