@@ -937,10 +937,8 @@ namespace RenbeVel
                     Description = imageFieldCalibration.Status;
                     Canvas canvasPreview = ImageFieldPreviewDisplay.GetCanvas(0);
                     System.Windows.Media.PointCollection pointCollection = new System.Windows.Media.PointCollection();
-                    double halfHeight = canvasPreview.ActualHeight / 2.0;
                     double height = canvasPreview.ActualHeight;
                     double width = canvasPreview.ActualWidth;
-                    double pixelSizeZ = height * imageFieldCalibration.WindowHeight / AcquisitionOCTModel.Instance.Device.ZRange;
                     for (int i = 0; i < imageFieldCalibration.PreviewSurfaceData.Length; ++i)
                     {
                         // x spreads the samples evenly over the width, and y scales depth against
@@ -981,7 +979,6 @@ namespace RenbeVel
                 (Action)(() =>
                 {
                     Canvas canvas = ImageFieldDisplay.GetCanvas(0);
-                    double halfHeight = canvas.ActualHeight / 2.0;
                     double height = canvas.ActualHeight;
                     double width = canvas.ActualWidth;
                     // Three circles, one per hole P0..P2, are created once and moved on each
@@ -1105,7 +1102,7 @@ namespace RenbeVel
                 ImageFieldPreviewDisplay.Data = imageFieldCalibration.PreviewDisplayData;
                 ColorMap colorMap = new ColorMap(ColorScheme.ColorSchemeGrayscale, false);
                 ImageFieldPreviewDisplay.ColorScheme = colorMap;
-                ImageFieldPreviewDisplay.ColorRange = new SpectralRadarBase.Range((double)AcquisitionOCTModel.Instance.Device.SignalAmplitudeLow_dB, (double)AcquisitionOCTModel.Instance.Device.SignalAmplitudeHigh_dB);
+                ImageFieldPreviewDisplay.ColorRange = new SpectralRadarBase.Range(AcquisitionOCTModel.Instance.Device.SignalAmplitudeLow_dB, AcquisitionOCTModel.Instance.Device.SignalAmplitudeHigh_dB);
                 // Starts the preview. The next page change clears Running and joins the preview.
                 imageFieldCalibration.Running = true;
             }

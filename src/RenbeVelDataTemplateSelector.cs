@@ -31,7 +31,7 @@ namespace RenbeVel
                 // Item must be an IDatasetModel with at least one DataTemplateDisplay entry; the
                 // first entry is the resource key used.
                 var datasetModel = item as SpectralRadarModels.IDatasetModel;
-                return (Application.Current.Resources as ResourceDictionary)[datasetModel.DataTemplateDisplay[0]] as DataTemplate;
+                return Application.Current.Resources[datasetModel.DataTemplateDisplay[0]] as DataTemplate;
             }
             return null;
         }
