@@ -241,21 +241,21 @@ namespace RenbeVel
                     catalog = new DirectoryCatalog(path);
                 }
 
-                var importDefinition = new CompositionContainer( catalog );
+                var container = new CompositionContainer( catalog );
                 // Fills the ImportMany members of this window. A type-load failure is rethrown
                 // with every loader message listed, so a broken plugin DLL can be identified.
-                AttributedModelServices.ComposeParts( importDefinition, this );
+                AttributedModelServices.ComposeParts( container, this );
             }
             catch ( ReflectionTypeLoadException e )
             {
-                string ex = "An exception occured when loading DLLs: \n\n";
+                string message = "An exception occured when loading DLLs: \n\n";
                 foreach(Exception inner in e.LoaderExceptions)
                 {
-                    ex += "- ";
-                    ex += inner.Message;
-                    ex += "\n";
+                    message += "- ";
+                    message += inner.Message;
+                    message += "\n";
                 }
-                throw new FileLoadException( ex, e );
+                throw new FileLoadException( message, e );
             }
         }
 
@@ -308,8 +308,6 @@ namespace RenbeVel
                 foreach ( IDatasetModelAddinContract creator in acquisitionDatasetCreators )
                 {
                     DatasetManager.AcquisitionModeList.Add( creator.ModeItem );
-                    // wrap to make local copies for lambda expressions
-                    IDatasetModelAddinContract localCreator = creator;
 
                     if ( creator.MenuEntry != null )
                     {
@@ -325,9 +323,9 @@ namespace RenbeVel
                             {
                                 Command = new RelayCommand((param) =>
                                 {
-                                    Mode = localCreator.ModeItem;
+                                    Mode = creator.ModeItem;
                                 })
-                                , Gesture = (InputGesture)creator.Gesture
+                                , Gesture = creator.Gesture
                             };
                             this.InputBindings.Add(kb);
 
@@ -380,13 +378,12 @@ namespace RenbeVel
             // The offline mode is always added last. Other code finds it by the "ModeOffline" type
             // string, so it has to be in the list even without a device.
             DatasetManager.AcquisitionModeList.Add(offlineAcquisitionItem);
-            IModeItem itm = offlineAcquisitionItem;
             MenuItem dataViewItem = new MenuItem();
             InputBinding dataViewBinding = new KeyBinding()
             {
                 Command = new RelayCommand((param) =>
                 {
-                    Mode = itm;
+                    Mode = offlineAcquisitionItem;
                 })
                 , Gesture = new KeyGesture(Key.D0, ModifierKeys.Control)
             };
@@ -1339,11 +1336,11 @@ namespace RenbeVel
 
         private void CreateJumpList()
         {
-            JumpList jumpList1 = new JumpList();
+            JumpList jumpList = new JumpList();
             // A new jump list replaces the old one each time, so it only lists recent files that
             // still exist.
-            JumpList.SetJumpList(Application.Current, jumpList1);
-            jumpList1.JumpItems.Clear();
+            JumpList.SetJumpList(Application.Current, jumpList);
+            jumpList.JumpItems.Clear();
 
             foreach (string file in SpectralRadarBase.FileIO.RecentFiles)
             {
@@ -1364,9 +1361,9 @@ namespace RenbeVel
                 }
             }
 
-            jumpList1.ShowRecentCategory = true;
+            jumpList.ShowRecentCategory = true;
 
-            jumpList1.Apply();
+            jumpList.Apply();
         }
 
         #region Window Layout Events
